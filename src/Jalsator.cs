@@ -1,0 +1,11 @@
+using System.Windows.Forms;
+using Microsoft.Web.WebView2.WinForms;
+
+namespace ObraNor
+{
+    // Resultaat van een aanroep richting het portaal.
+    delegate void ApiDone(int status, string body, string error);
+
+    // Verbindingsstatus.
+    enum Conn { Starting, Ok, Failing, Down, NeedLogin }
+}
