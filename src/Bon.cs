@@ -397,4 +397,10 @@ namespace ObraNor
             finally { ClosePrinter(h); }
         }
     }
+
+    // Een bon kon niet naar de printer; de tekst is voor de gebruiker.
+    class PrintException : Exception
+    {
+        public PrintException(string message) : base(message) { }
+    }
 }

@@ -46,7 +46,7 @@ namespace ObraNor
             AutoScaleMode = AutoScaleMode.None;
             Text = "Jalsator - instellingen";
             Name = "JalsatorInstellingen";
-            Font = Brand.F(10);
+            Font = Brand.F(10, false);
             BackColor = Color.White;
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = MinimizeBox = false;
