@@ -16,7 +16,7 @@ namespace ObraNor.Tests
         public readonly Dictionary<string, string> Env = new Dictionary<string, string>();
         Process proc;
 
-        public AppRun(string settingsJson = null, string mixer = FullMixer)
+        public AppRun(string settingsJson = null, string mixer = FullMixer, PortalRun portal = null)
         {
             Dir = CoreTests.TempDir("app");
             Data = Path.Combine(Dir, "data");
@@ -32,7 +32,7 @@ namespace ObraNor.Tests
             Env["JALSATOR_POLL_SECONDS"] = "1";
             Env["JALSATOR_OFFLINE_AFTER_SECONDS"] = "5";
             Env["JALSATOR_SILENCE_SECONDS"] = "3";
-            Env["JALSATOR_BASE"] = "http://127.0.0.1:9";
+            Env["JALSATOR_BASE"] = portal != null ? portal.Url : "http://127.0.0.1:9";
             Env["WINSPOOL_DIR"] = Printers;
             Env["MIXER_FILE"] = Mixer;
         }

@@ -8,7 +8,13 @@ namespace ObraNor.Tests
 {
     public class CoreTests
     {
-        internal static string Exe { get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Jalsator.exe"); } }
+        // The program as its own build lays it out (the WebView2 stand-in embedded, not beside it).
+        internal static string Exe { get { return Built("src", "Jalsator.exe"); } }
+
+        internal static string Built(string project, string file)
+        {
+            return Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../..", project, "bin/Debug/net48", file));
+        }
 
         internal static string TempDir(string name)
         {
