@@ -12,6 +12,14 @@ namespace ObraNor.Tests
     {
         const string Printer = "{\"printer\":\"Bonprinter\",\"uitleg_gezien\":true}";
 
+        // Started with the browser profile logged in to the portal.
+        static AppRun LoggedIn(PortalRun portal, string settings = Printer)
+        {
+            var app = new AppRun(settings, portal: portal);
+            portal.LoginProfile(app);
+            return app.Start();
+        }
+
         static string Job(AppRun app, int n) { return Path.Combine(app.Printers, "Bonprinter", "job-" + n + ".bin"); }
 
         static string Receipt(AppRun app, int n) { return Encoding.GetEncoding(858).GetString(File.ReadAllBytes(Job(app, n))); }
@@ -63,10 +71,8 @@ namespace ObraNor.Tests
         public void NewOrderRingsUntilAccepted()
         {
             using (var portal = new PortalRun())
-            using (var app = new AppRun(Printer, portal: portal))
+            using (var app = LoggedIn(portal))
             {
-                portal.LoginProfile(app);
-                app.Start();
                 Assert.True(app.WaitLog("Verbinding in orde."), app.Log);
                 long id = portal.Place();
                 Assert.True(app.WaitLog(@"Nieuwe bestelling #" + id + @" \(Kebab Demo, afhalen, € 15,00\)"), app.Log);
@@ -81,10 +87,8 @@ namespace ObraNor.Tests
         public void QuietSilencesTheBellForAWhile()
         {
             using (var portal = new PortalRun())
-            using (var app = new AppRun(Printer, portal: portal))
+            using (var app = LoggedIn(portal))
             {
-                portal.LoginProfile(app);
-                app.Start();
                 portal.Place();
                 Assert.True(app.WaitLog("BEL gestart"), app.Log);
                 app.Cmd("stil");
@@ -98,10 +102,8 @@ namespace ObraNor.Tests
         public void AcceptsAutomaticallyAndStopsWhenSomeoneElseWasFirst()
         {
             using (var portal = new PortalRun())
-            using (var app = new AppRun("{\"automatisch_accepteren\":true,\"standaard_minuten\":25,\"uitleg_gezien\":true}", portal: portal))
+            using (var app = LoggedIn(portal, "{\"automatisch_accepteren\":true,\"standaard_minuten\":25,\"uitleg_gezien\":true}"))
             {
-                portal.LoginProfile(app);
-                app.Start();
                 long id = portal.Place();
                 Assert.True(app.WaitLog("AUTO-ACCEPTEREN: #" + id + " geaccepteerd."), app.Log);
                 Assert.Contains("klaar over 25 min", app.Log);
@@ -125,10 +127,8 @@ namespace ObraNor.Tests
         public void PrintsEachReceiptOnceAndRetriesAPrinterProblem()
         {
             using (var portal = new PortalRun())
-            using (var app = new AppRun(Printer, portal: portal))
+            using (var app = LoggedIn(portal))
             {
-                portal.LoginProfile(app);
-                app.Start();
                 long id = portal.Place();
                 Assert.True(app.WaitLog("BEL gestart"), app.Log);
                 portal.SetStatus(id, "geaccepteerd");
@@ -214,10 +214,8 @@ namespace ObraNor.Tests
         public void KeepsAwakeAndTheScreenOnWhileRinging()
         {
             using (var portal = new PortalRun())
-            using (var app = new AppRun(Printer, portal: portal))
+            using (var app = LoggedIn(portal))
             {
-                portal.LoginProfile(app);
-                app.Start();
                 Assert.True(app.WaitLog("Slaapstand voorkomen: aan."), app.Log);
                 long id = portal.Place();
                 Assert.True(app.WaitLog("Scherm blijft aan zolang de bel klinkt."), app.Log);
@@ -245,6 +243,18 @@ namespace ObraNor.Tests
                 Assert.True(app.WaitLog("Uitleg-video gepauzeerd en venster naar de taakbalk"), app.Log);
                 app.Cmd("uitleg-sluiten");
                 Assert.True(app.WaitLog("Uitleg-venster gesloten."), app.Log);
+            }
+        }
+
+        [Fact] // 16
+        public void LogMovesAsideAboveOneMebibyte()
+        {
+            using (var app = new AppRun())
+            {
+                File.WriteAllText(Path.Combine(app.Data, "logboek.txt"), new string('x', 1048577));
+                app.Start();
+                Assert.Equal(1048577, new FileInfo(Path.Combine(app.Data, "logboek.oud.txt")).Length);
+                Assert.DoesNotContain("xx", app.Log);
             }
         }
 
