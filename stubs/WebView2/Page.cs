@@ -12,21 +12,17 @@ namespace Microsoft.Web.WebView2.Core
     sealed class Page
     {
         const string Prelude = @"(function(g, h){
-  g.window = g; g.self = g;
+  g.window = g;
   var loc = {};
   ['href','origin','protocol','host','hostname','port','pathname','search','hash'].forEach(function(k){
     Object.defineProperty(loc, k, { enumerable: true, get: function(){ return h.Loc(k); },
       set: function(v){ if (k === 'href') h.Go(String(v)); } });
   });
-  loc.assign = loc.replace = function(u){ h.Go(String(u)); };
-  loc.reload = function(){ h.Go(h.Loc('href')); };
-  loc.toString = function(){ return h.Loc('href'); };
   Object.defineProperty(g, 'location', { get: function(){ return loc; }, set: function(v){ h.Go(String(v)); } });
   g.localStorage = {
     getItem: function(k){ return h.GetItem(String(k)); },
     setItem: function(k, v){ h.SetItem(String(k), String(v)); },
-    removeItem: function(k){ h.SetItem(String(k), null); },
-    clear: function(){ h.Clear(); } };
+    removeItem: function(k){ h.SetItem(String(k), null); } };
   g.chrome = { webview: { postMessage: function(m){ h.PostMessage(typeof m === 'string' ? m : null); } } };
   g.open = function(u){ h.Open(String(u)); return null; };
   g.fetch = function(u, o){
@@ -36,8 +32,7 @@ namespace Microsoft.Web.WebView2.Core
         function(err, status, text){
           if (err !== null) { reject(new TypeError(err)); return; }
           resolve({ status: status, ok: status >= 200 && status < 300,
-            text: function(){ return Promise.resolve(text); },
-            json: function(){ return Promise.resolve(JSON.parse(text)); } });
+            text: function(){ return Promise.resolve(text); } });
         });
     });
   };
@@ -114,7 +109,6 @@ namespace Microsoft.Web.WebView2.Core
 
             public string GetItem(string key) { string v; return Store.TryGetValue(key, out v) ? v : null; }
             public void SetItem(string key, string value) { if (value == null) Store.Remove(key); else Store[key] = value; }
-            public void Clear() { Store.Clear(); }
 
             public void PostMessage(string text)
             {
