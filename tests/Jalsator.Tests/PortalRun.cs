@@ -44,7 +44,7 @@ namespace ObraNor.Tests
 
         public void Stop() { try { proc.Kill(); proc.WaitForExit(5000); } catch { } }
 
-        public int Call(string method, string path, object body, string session, out string answer)
+        HttpWebRequest Request(string method, string path, object body, string session)
         {
             var req = (HttpWebRequest)WebRequest.Create(Url + path);
             req.Method = method;
@@ -57,6 +57,12 @@ namespace ObraNor.Tests
                 req.ContentType = "application/json";
                 using (var s = req.GetRequestStream()) s.Write(b, 0, b.Length);
             }
+            return req;
+        }
+
+        public int Call(string method, string path, object body, string session, out string answer)
+        {
+            var req = Request(method, path, body, session);
             HttpWebResponse resp;
             try { resp = (HttpWebResponse)req.GetResponse(); }
             catch (WebException e) when (e.Response != null) { resp = (HttpWebResponse)e.Response; }
@@ -70,11 +76,7 @@ namespace ObraNor.Tests
 
         public string Login()
         {
-            var req = (HttpWebRequest)WebRequest.Create(Url + "/api/login");
-            req.Method = "POST";
-            req.CookieContainer = new CookieContainer();
-            byte[] b = Encoding.UTF8.GetBytes("{\"email\":\"eigenaar@kebab-demo.test\",\"wachtwoord\":\"demo1234\"}");
-            using (var s = req.GetRequestStream()) s.Write(b, 0, b.Length);
+            var req = Request("POST", "/api/login", new Dictionary<string, object> { { "email", "eigenaar@kebab-demo.test" }, { "wachtwoord", "demo1234" } }, null);
             using (var resp = (HttpWebResponse)req.GetResponse()) return resp.Cookies["sessie"].Value;
         }
 
