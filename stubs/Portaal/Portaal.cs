@@ -59,6 +59,11 @@ namespace Portaal
         static System.Collections.ArrayList Sessions { get { return (System.Collections.ArrayList)state["sessies"]; } }
         static System.Collections.ArrayList Orders { get { return (System.Collections.ArrayList)state["bestellingen"]; } }
 
+        static IEnumerable<Dictionary<string, object>> OrdersOf(Dictionary<string, object> zaak)
+        {
+            foreach (Dictionary<string, object> o in Orders) if ((string)o["zaak"] == (string)zaak["slug"]) yield return o;
+        }
+
         static long Now() { return (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds; }
 
         static void Save() { if (stateFile != null) File.WriteAllText(stateFile, Json.Serialize(state)); }
@@ -108,7 +113,7 @@ namespace Portaal
             if (req.HttpMethod == "GET" && p[5] == "bestellingen")
             {
                 var list = new List<object>();
-                foreach (Dictionary<string, object> o in Orders) if ((string)o["zaak"] == (string)zaak["slug"]) list.Add(o);
+                foreach (var o in OrdersOf(zaak)) list.Add(o);
                 Send(ctx, 200, Json.Serialize(new Dictionary<string, object> { { "bestellingen", list }, { "nu", Now() } }));
                 return;
             }
@@ -153,7 +158,7 @@ namespace Portaal
             if (zaak == null) { Send(ctx, 404, "{\"fout\":\"niet gevonden\"}"); return; }
             if ((bool)zaak["onboarding"]) { Send(ctx, 403, "{\"fout\":\"onboarding\"}"); return; }
             long id = 1, totaal = 0, now = Now();
-            foreach (Dictionary<string, object> o in Orders) if ((string)o["zaak"] == (string)zaak["slug"]) id = Math.Max(id, Convert.ToInt64(o["id"]) + 1);
+            foreach (var o in OrdersOf(zaak)) id = Math.Max(id, Convert.ToInt64(o["id"]) + 1);
             var regels = d.ContainsKey("regels") ? d["regels"] as System.Collections.ArrayList : null;
             if (regels == null || regels.Count == 0) { Send(ctx, 400, "{\"fout\":\"geen regels\"}"); return; }
             foreach (Dictionary<string, object> r in regels) totaal += Convert.ToInt64(r["totaal"]);
@@ -178,8 +183,7 @@ namespace Portaal
             { Send(ctx, 400, "{\"fout\":\"onbekende actie\"}"); return; }
             long id = d.ContainsKey("id") ? Convert.ToInt64(d["id"]) : 0;
             Dictionary<string, object> order = null;
-            foreach (Dictionary<string, object> o in Orders)
-                if ((string)o["zaak"] == (string)zaak["slug"] && Convert.ToInt64(o["id"]) == id) order = o;
+            foreach (var o in OrdersOf(zaak)) if (Convert.ToInt64(o["id"]) == id) order = o;
             if (order == null) { Send(ctx, 404, "{\"fout\":\"bestelling niet gevonden\"}"); return; }
             string was = (string)order["status"];
             if (was == status) { Send(ctx, 200, "{\"ok\":true,\"al\":true}"); return; }
