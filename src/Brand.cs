@@ -116,7 +116,7 @@ namespace ObraNor
             }
         }
 
-        [System.Runtime.InteropServices.DllImport("user32.dll")] static extern bool DestroyIcon(IntPtr h);
+        [System.Runtime.InteropServices.DllImport("user32.dll")] internal static extern bool DestroyIcon(IntPtr h);
 
         // waarschuwingen op de voorgrond
         [System.Runtime.InteropServices.DllImport("user32.dll")]

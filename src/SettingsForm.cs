@@ -55,8 +55,13 @@ namespace ObraNor
             try
             {
                 // If the icon cannot be loaded, the empty catch keeps the default form icon.
+                // Icon.FromHandle does not own the handle: the form gets a copy, then the handle goes.
                 using (Bitmap ico = Brand.Res("icon64.png"))
-                    Icon = Icon.FromHandle(ico.GetHicon());
+                {
+                    IntPtr h = ico.GetHicon();
+                    using (Icon tmp = Icon.FromHandle(h)) Icon = (Icon)tmp.Clone();
+                    Brand.DestroyIcon(h);
+                }
             }
             catch { }
             // y is the top of the next row. Each block moves it down by its own height.

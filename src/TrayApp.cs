@@ -320,6 +320,9 @@ namespace ObraNor
             pollError = "";
             var now = DateTime.Now;
             if (zaken == null || now >= zakenAt) main.Host.Api("GET", "/api/portaal/ik", null, OnIk);
+            // A cached empty list sends no request, so no answer would end the round: as in OnIk,
+            // it counts as a good contact with zero orders.
+            else if (zaken.Count == 0) { OnPollOk(); EndPoll(); }
             else PollZaken();
         }
 

@@ -172,7 +172,8 @@ namespace ObraNor
             MinimumSize = new Size(Math.Min(Brand.S(480), work.Width / 2), Math.Min(Brand.S(320), work.Height / 2));
             ShowInTaskbar = true;
             KeyPreview = true;
-            try { using (var ic = Brand.Res("icon64.png")) Icon = Icon.FromHandle(ic.GetHicon()); } catch { }
+            // Icon.FromHandle does not own the handle: the window gets a copy, then the handle goes.
+            try { using (var ic = Brand.Res("icon64.png")) { IntPtr h = ic.GetHicon(); using (var tmp = Icon.FromHandle(h)) Icon = (Icon)tmp.Clone(); Brand.DestroyIcon(h); } } catch { }
             KeyDown += delegate(object s, KeyEventArgs e) { if (e.KeyCode == Keys.Escape) Close(); };
 
             view = new Microsoft.Web.WebView2.WinForms.WebView2 { Name = "webUitleg", Dock = DockStyle.Fill };

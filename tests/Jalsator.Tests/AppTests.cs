@@ -181,8 +181,19 @@ namespace ObraNor.Tests
                 Assert.True(app.WaitLog("Verbinding hersteld."), app.Log);
                 portal.Logout(session);
                 Assert.True(app.WaitLog("Niet ingelogd in het portaal"), app.Log);
-                portal.LoginProfile(app);
+                session = portal.LoginProfile(app);
                 Assert.True(app.WaitLog(@"Ingelogd in het portaal \(2 zaak/zaken\)."), app.Log);
+
+                // An account without zaken: the page answers the zaak list as the portal would.
+                portal.Logout(session);
+                Assert.True(app.WaitLog("Niet ingelogd in het portaal", 2), app.Log);
+                app.Cmd("js (function(f){window.fetch=function(u,o){if(String(u).indexOf('/api/portaal/ik')>=0)return Promise.resolve("
+                    + "{status:200,text:function(){return Promise.resolve('{\"zaken\":[]}');}});return f(u,o);};return 'ok';})(window.fetch)");
+                Assert.True(app.WaitLog(@"Ingelogd in het portaal \(0 zaak/zaken\)."), app.Log);
+                // It is still watched: a portal that can no longer be loaded is reported.
+                portal.Stop();
+                app.Cmd("js location.href=location.href");
+                Assert.True(app.WaitLog("GEEN VERBINDING langer dan 5 s", 2, 60), app.Log);
             }
         }
 
