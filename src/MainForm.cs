@@ -226,7 +226,7 @@ namespace ObraNor
                 if (native == null) { GiveUp("onderdelen van WebView2 ontbreken"); return; }
                 string v = WebProbe.RuntimeVersion(native);
                 if (string.IsNullOrEmpty(v)) { GiveUp("WebView2-runtime niet gevonden"); return; }
-                Log.W("WebView2-runtime " + v + " gevonden (SDK 1.0.2903.40).");
+                Log.W("WebView2-runtime " + v + " gevonden (SDK " + WebLoader.SdkVersion + ").");
             }
             catch (Exception ex) { GiveUp("WebView2-runtime niet beschikbaar (" + ex.GetType().Name + ")"); return; }
 

@@ -10,9 +10,9 @@ namespace ObraNor
         // Bestellingen en acceptaties die langer geleden zijn, worden niet meer vanzelf
         // geaccepteerd of afgedrukt.
         const long WindowMs = 30 * 60000;
-        const int MaxTries = 3;
+        public const int MaxTries = 3;
         const int RetrySeconds = 10;
-        const int PrintRetrySeconds = 15;
+        public const int PrintRetrySeconds = 15;
 
         public class Result
         {

@@ -208,9 +208,9 @@ namespace ObraNor
             cmbPrinter.Items.Clear();
             var names = RawPrinter.List();
             foreach (string n in names) cmbPrinter.Items.Add(n);
-            if (!string.IsNullOrEmpty(keep) && !names.Contains(keep) && !keep.StartsWith("FILE:"))
+            if (!string.IsNullOrEmpty(keep) && !names.Contains(keep) && !keep.StartsWith(RawPrinter.FilePrefix))
                 cmbPrinter.Items.Add(keep + " (niet gevonden)");
-            if (!string.IsNullOrEmpty(keep) && keep.StartsWith("FILE:")) cmbPrinter.Items.Add(keep);
+            if (!string.IsNullOrEmpty(keep) && keep.StartsWith(RawPrinter.FilePrefix)) cmbPrinter.Items.Add(keep);
             int idx = string.IsNullOrEmpty(keep) ? -1 : cmbPrinter.FindStringExact(keep);
             // The exact name is tried first, then the suffixed form that was added above.
             if (idx < 0 && !string.IsNullOrEmpty(keep)) idx = cmbPrinter.FindStringExact(keep + " (niet gevonden)");

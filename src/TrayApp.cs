@@ -152,7 +152,7 @@ namespace ObraNor
 
             Microsoft.Win32.SystemEvents.PowerModeChanged += OnPower;
             Microsoft.Win32.SystemEvents.SessionEnding += OnSessionEnding;
-            Log.W("Jalsator voor Windows 1.0.2 gestart. Portaal: " + Cfg.PortalUrl
+            Log.W("Jalsator voor Windows " + Cfg.Version + " gestart. Portaal: " + Cfg.PortalUrl
                 + (Cfg.CustomBase ? " (AANGEPAST)" : "")
                 + "; controle elke " + Cfg.PollSeconds + " s."
                 + (Cfg.Stil ? " STIL-MODUS." : "")
@@ -498,7 +498,7 @@ namespace ObraNor
                         Log.W("AUTO-ACCEPTEREN: #" + oo.Id + " mislukt: " + (err ?? fout ?? ("serverfout " + status)));
                         // From the third failed try on, the user is told to accept the order by
                         // hand.
-                        if (engine.AcceptTriesOf(oo) >= 3)
+                        if (engine.AcceptTriesOf(oo) >= OrderEngine.MaxTries)
                             ShowBalloon("Bestelling #" + oo.Id + " kon niet automatisch worden geaccepteerd. Accepteer hem zelf in het venster.", ToolTipIcon.Error);
                     }
                 }));
@@ -773,7 +773,7 @@ namespace ObraNor
             // the message changes.
             if (changed || (now - lastPrintErrLog).TotalSeconds > 60)
             {
-                Log.W("BON NIET AFGEDRUKT #" + id + ": " + msg + " (volgende poging over " + 15 + " s).");
+                Log.W("BON NIET AFGEDRUKT #" + id + ": " + msg + " (volgende poging over " + OrderEngine.PrintRetrySeconds + " s).");
                 lastPrintErrLog = now;
             }
             if (changed)
@@ -887,7 +887,7 @@ namespace ObraNor
             string printerWord = "Printer: " + (string.IsNullOrEmpty(st.Printer) ? "nog niet gekozen (Instellingen)" : st.Printer)
                                  + "  -  bon na acceptatie: " + (st.AutoPrint ? "aan" : "uit");
             line2 = printerWord;
-            if (printError != "") { line2 = "BON NIET AFGEDRUKT: " + printError + "  (nieuwe poging elke " + 15 + " s)"; warn = true; }
+            if (printError != "") { line2 = "BON NIET AFGEDRUKT: " + printError + "  (nieuwe poging elke " + OrderEngine.PrintRetrySeconds + " s)"; warn = true; }
             else if (acceptNote != "") { line2 = acceptNote; warn = true; }
 
             if (conn == Conn.NeedLogin)

@@ -197,7 +197,7 @@ namespace ObraNor
             if (view == null || view.CoreWebView2 == null || string.IsNullOrEmpty(baseUa)) return;
             // With an empty marker the agent becomes "JalsatorWindows/1.0.2 " followed by the
             // original; marker "-t" gives "JalsatorWindows/1.0.2-t " followed by the original.
-            view.CoreWebView2.Settings.UserAgent = "JalsatorWindows/1.0.2" + marker + " " + baseUa;
+            view.CoreWebView2.Settings.UserAgent = "JalsatorWindows/" + Cfg.Version + marker + " " + baseUa;
         }
 
         public void SetMarker(string m)
