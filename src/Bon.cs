@@ -58,7 +58,7 @@ namespace ObraNor
         /// <summary>
         /// Amounts are in cents: 1250 gives "€ 12,50" in Dutch format, and -5 gives "€ -0,05".
         /// </summary>
-        public static string Eur(long cent) { return "€ " + ((decimal)cent / 100m).ToString("0.00", NL); }
+        public static string Eur(long cent) { return "€ " + (cent / 100m).ToString("0.00", NL); }
 
         // naar tekens die cp858 kent; typografische uitzonderingen gewoon recht
         public static string Clean(string s)

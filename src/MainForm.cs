@@ -105,8 +105,7 @@ namespace ObraNor
 
         private void LayoutBar()
         {
-            Size c = bar.ClientSize;
-            int w = c.Width, h = bar.ClientSize.Height;
+            int w = bar.ClientSize.Width, h = bar.ClientSize.Height;
             // This centres the buttons vertically. If S returns its argument unchanged, a 74 px
             // bar with 44 px buttons gives top = 15.
             int bs = Brand.S(ButtonHeight), top = (h - bs) / 2, gap = Brand.S(10);

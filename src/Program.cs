@@ -130,9 +130,7 @@ namespace ObraNor
         public static int Run(string outFile)
         {
             // Eigen gegevensmap voor deze test: raakt nooit echte instellingen, logs of de afgedrukt.txt.
-            string tmp = Path.GetTempPath();
-            string pre = "jalsator-zelftest-";
-            string d = Path.Combine(tmp, pre + Guid.NewGuid().ToString("N").Substring(0, 8));
+            string d = Path.Combine(Path.GetTempPath(), "jalsator-zelftest-" + Guid.NewGuid().ToString("N").Substring(0, 8));
             // An existing JALSATOR_DATA is left as is, so the caller can choose the test directory;
             // in that case the generated folder stays unused, and deleting it later fails
             // silently.

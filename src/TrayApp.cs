@@ -288,10 +288,9 @@ namespace ObraNor
             // Verbinding wegvallend melden
             if (failingSince != DateTime.MinValue && conn == Conn.Failing)
             {
-                var span = now - failingSince;
                 // The tick also moves Failing to Down, so the red state arrives on time even when
                 // no further failure is reported, for example while a request hangs.
-                if (span.TotalSeconds >= Cfg.OfflineAfterSeconds) EnterDown(lastError);
+                if ((now - failingSince).TotalSeconds >= Cfg.OfflineAfterSeconds) EnterDown(lastError);
             }
 
             // De controle zelf
@@ -382,9 +381,8 @@ namespace ObraNor
             outstanding = zaken.Count;
             // The loop walks a copy, so a response handler that sets zaken to null on a 401 during
             // the loop cannot break the iteration.
-            foreach (var zk in new List<Zaak>(zaken))
+            foreach (var z in new List<Zaak>(zaken))
             {
-                var z = zk;
                 main.Host.Api("GET", "/api/portaal/z/" + z.Slug + "/bestellingen", null,
                     (status, body, err) => Safe(() => OnOrders(z, status, body, err)));
             }
@@ -469,7 +467,6 @@ namespace ObraNor
                   + minutes + " min" + (o.Test ? " [TESTBESTELLING]" : "") + " (poging " + engine.AcceptTriesOf(o) + ").");
             var cmd = new Dictionary<string, object>();
             cmd["id"] = o.Id; cmd["actie"] = "status"; cmd["status"] = "geaccepteerd"; cmd["minuten"] = minutes;
-            var oo = o;
             main.Host.Api("POST", "/api/portaal/z/" + o.Slug + "/bestelling", J.Ser(cmd),
                 (status, body, err) => Safe(() =>
                 {
@@ -477,9 +474,9 @@ namespace ObraNor
                     var fout = J.Str(d, "fout");
                     if (err == null && status == 200 && d != null && J.Bool(J.Get(d, "ok")))
                     {
-                        engine.AcceptSucceeded(oo);
+                        engine.AcceptSucceeded(o);
                         acceptNote = "";
-                        Log.W("AUTO-ACCEPTEREN: #" + oo.Id + " geaccepteerd" + (J.Bool(J.Get(d, "al")) ? " (stond al op geaccepteerd)" : "") + ".");
+                        Log.W("AUTO-ACCEPTEREN: #" + o.Id + " geaccepteerd" + (J.Bool(J.Get(d, "al")) ? " (stond al op geaccepteerd)" : "") + ".");
                         // Polls right away so the count drops and the bell stops without waiting
                         // for the next interval.
                         if (!inFlight) nextPoll = DateTime.Now; // nu controleren, anders pas na een tijdje
@@ -488,18 +485,18 @@ namespace ObraNor
                     if (status == 409)
                     {
                         // Iemand was sneller (bv. het portaalvenster). Niet opnieuw proberen.
-                        engine.AcceptSucceeded(oo);
-                        Log.W("AUTO-ACCEPTEREN: #" + oo.Id + " niet geaccepteerd: " + (fout ?? "409") + " (iemand was waarschijnlijk sneller).");
+                        engine.AcceptSucceeded(o);
+                        Log.W("AUTO-ACCEPTEREN: #" + o.Id + " niet geaccepteerd: " + (fout ?? "409") + " (iemand was waarschijnlijk sneller).");
                         if (!inFlight) nextPoll = DateTime.Now;
                     }
                     else
                     {
-                        acceptNote = "Automatisch accepteren van #" + oo.Id + " mislukt: " + (err ?? fout ?? ("serverfout " + status)) + " (nieuwe poging volgt, daarna handmatig).";
-                        Log.W("AUTO-ACCEPTEREN: #" + oo.Id + " mislukt: " + (err ?? fout ?? ("serverfout " + status)));
+                        acceptNote = "Automatisch accepteren van #" + o.Id + " mislukt: " + (err ?? fout ?? ("serverfout " + status)) + " (nieuwe poging volgt, daarna handmatig).";
+                        Log.W("AUTO-ACCEPTEREN: #" + o.Id + " mislukt: " + (err ?? fout ?? ("serverfout " + status)));
                         // From the third failed try on, the user is told to accept the order by
                         // hand.
-                        if (engine.AcceptTriesOf(oo) >= OrderEngine.MaxTries)
-                            ShowBalloon("Bestelling #" + oo.Id + " kon niet automatisch worden geaccepteerd. Accepteer hem zelf in het venster.", ToolTipIcon.Error);
+                        if (engine.AcceptTriesOf(o) >= OrderEngine.MaxTries)
+                            ShowBalloon("Bestelling #" + o.Id + " kon niet automatisch worden geaccepteerd. Accepteer hem zelf in het venster.", ToolTipIcon.Error);
                     }
                 }));
         }
@@ -884,9 +881,8 @@ namespace ObraNor
             Color bg;
             bool pulse = false, warn = false;
             string prefix = st.AutoAccept ? "AUTOMATISCH ACCEPTEREN AAN  -  " : "";
-            string printerWord = "Printer: " + (string.IsNullOrEmpty(st.Printer) ? "nog niet gekozen (Instellingen)" : st.Printer)
-                                 + "  -  bon na acceptatie: " + (st.AutoPrint ? "aan" : "uit");
-            line2 = printerWord;
+            line2 = "Printer: " + (string.IsNullOrEmpty(st.Printer) ? "nog niet gekozen (Instellingen)" : st.Printer)
+                    + "  -  bon na acceptatie: " + (st.AutoPrint ? "aan" : "uit");
             if (printError != "") { line2 = "BON NIET AFGEDRUKT: " + printError + "  (nieuwe poging elke " + OrderEngine.PrintRetrySeconds + " s)"; warn = true; }
             else if (acceptNote != "") { line2 = acceptNote; warn = true; }
 
@@ -1059,7 +1055,7 @@ namespace ObraNor
                     {
                         // Zelfde pad als het venster zelf bij OK: maakt toestandsfouten zichtbaar
                         bool was = st.AutoAccept;
-                        var fresh = Settings.Load(); st.CopyFrom(fresh); ApplySettings(was);
+                        st.CopyFrom(Settings.Load()); ApplySettings(was);
                         Log.W("[test] instellingen opnieuw gelezen");
                     }
                     else if (cmd == "instellingen-dialoog")

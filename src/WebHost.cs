@@ -67,7 +67,7 @@ namespace ObraNor
         {
             // Eerst: in de voorkeuren van de pagina geluid uit en automatisch afdrukken nooit.
             // alleen op de eigen web-pagina, anders zou het op elke pagina draaien
-            string s = "(function(O){try{if(location.origin!==O)return;"
+            return "(function(O){try{if(location.origin!==O)return;"
                 + "try{var p=JSON.parse(localStorage.getItem('bn-pref')||'{}');"
                 + "if(p.geluid!=='uit'||p.autoprint!=='nooit'){p.geluid='uit';p.autoprint='nooit';"
                 + "localStorage.setItem('bn-pref',JSON.stringify(p));}}catch(e){}"
@@ -81,7 +81,6 @@ namespace ObraNor
                 + ".catch(function(e){window.chrome.webview.postMessage("
                 + "JSON.stringify({id:id,status:0,error:String(e&&e.message||e)}));});};"
                 + "}catch(e){}})(" + Ext.JsStr(origin) + ");";
-            return s;
         }
 
         /// <summary>Is dit adres een eigen pagina (zelfde schema, host en poort als het portaal)?</summary>
@@ -288,11 +287,10 @@ namespace ObraNor
                 // completes at most once, whether by reply, timeout, FailAll or a failed script.
                 if (!pend.TryGetValue(id, out p)) return;   // te laat of al afgehandeld (bijv. venster sloot)
                 pend.Remove(id);
-                Pending pp = p;
                 int status = (int)J.Long(J.Get(d, "status"));
                 string b = J.Str(d, "body");
                 string err = J.Str(d, "error");
-                Complete(pp, status, b, err);
+                Complete(p, status, b, err);
             }
             catch (Exception ex) { Log.W("Bericht van de pagina genegeerd: " + ex.GetType().Name); }
         }
@@ -414,7 +412,7 @@ namespace ObraNor
                     // FileMode.Create overwrites an existing file. ok is set only after the stream
                     // is closed.
                     using (FileStream fs = new FileStream(path, FileMode.Create))
-                        await view.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, (Stream)fs);
+                        await view.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, fs);
                     ok = true;
                 }
             }
