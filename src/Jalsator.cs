@@ -1,6 +1,3 @@
-using System.Windows.Forms;
-using Microsoft.Web.WebView2.WinForms;
-
 namespace ObraNor
 {
     // Resultaat van een aanroep richting het portaal.
