@@ -29,8 +29,8 @@ namespace ObraNor
             // instance. The argument after the flag is the optional output file; if none follows,
             // it is null.
             if (st >= 0) { return SelfTest.Run(st + 1 < args.Length ? args[st + 1] : null); }
-            bool hold = Array.IndexOf(args, "--herstart") >= 0;
-            bool stilStart = Array.IndexOf(args, "--verborgen") >= 0;
+            bool restarted = Array.IndexOf(args, "--herstart") >= 0;
+            bool startHidden = Array.IndexOf(args, "--verborgen") >= 0;
 
             bool ownsInstance;
             string suf = (Cfg.CustomBase || !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("JALSATOR_DATA"))) ? ".Test" : "";
@@ -41,7 +41,7 @@ namespace ObraNor
             var toon = new EventWaitHandle(false, EventResetMode.AutoReset, @"Local\Jalsator.Windows.Toon" + suf);
             if (!ownsInstance)
             {
-                if (hold)
+                if (restarted)
                 {
                     // A restarted copy may start while the crashed process is still exiting, so it
                     // waits up to 15 s for the mutex to become free. An AbandonedMutexException
@@ -66,7 +66,7 @@ namespace ObraNor
             Application.ThreadException += (s, e) => Log.W("Fout in het programma (doorgegaan): " +
                 e.Exception.GetType().Name + ": " + e.Exception.Message);
 
-            var app = new TrayApp(stilStart);
+            var app = new TrayApp(startHidden);
             // The event is auto-reset, so each signal from a second launch wakes the loop once and
             // posts one ShowAlreadyRunning to the UI thread. The thread is a background thread, so
             // it does not keep the process alive after Run returns.
